@@ -54,6 +54,7 @@ internal sealed class UninstallForm : Form
         cancel.Location = new Point(385, 145);
         cancel.Size = new Size(95, 34);
         cancel.DialogResult = DialogResult.Cancel;
+        cancel.Click += delegate { Close(); };
         Controls.Add(cancel);
 
         AcceptButton = uninstall;
