@@ -94,8 +94,9 @@ public sealed class UninstallTests : IDisposable
     // Clicks the window with that title, which gives it the keyboard, then presses the keys, if any.
     private static void Click(string title, string keys)
     {
-        WaitFor(delegate { return Window(title) != null; });
-        Xdotool("mousemove --window " + Window(title) + " 5 5 click 1 " + keys);
+        string window = null;
+        WaitFor(delegate { return (window = Window(title)) != null; });
+        Xdotool("mousemove --window " + window + " 5 5 click 1 " + keys);
     }
 
     // xdotool's search --name does not match these Japanese titles, so the visible windows' titles are read and matched here.
@@ -123,11 +124,10 @@ public sealed class UninstallTests : IDisposable
 
     private static void WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 100 && !condition(); i++)
+        for (int i = 0; !condition(); i++)
         {
+            Assert.True(i < 100);
             Thread.Sleep(200);
         }
-
-        Assert.True(condition());
     }
 }
