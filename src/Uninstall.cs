@@ -13,7 +13,7 @@ internal static class UninstallProduct
     internal const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrimenixFileSearchReplace";
     internal static string InstallDirectory
     {
-        get { return System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); }
+        get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); }
     }
 }
 
