@@ -95,7 +95,7 @@ internal sealed class UninstallForm : Form
         string shortcutDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", UninstallProduct.Name);
         TryDelete(Path.Combine(shortcutDirectory, UninstallProduct.Name + ".lnk"));
         TryDelete(Path.Combine(shortcutDirectory, "アンインストール.lnk"));
-        TryDirectory(shortcutDirectory);
+        TryDeleteEmptyDirectory(shortcutDirectory);
 
         string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), UninstallProduct.Name + ".lnk");
         TryDelete(desktopShortcut);
@@ -109,7 +109,7 @@ internal sealed class UninstallForm : Form
             }
         }
 
-        TryDirectory(directory);
+        TryDeleteEmptyDirectory(directory);
 
         string cleanup = "/C ping 127.0.0.1 -n 3 >nul & del /f /q \"" + Assembly.GetExecutingAssembly().Location + "\"";
         try
@@ -141,7 +141,7 @@ internal sealed class UninstallForm : Form
         }
     }
 
-    private static void TryDirectory(string path)
+    private static void TryDeleteEmptyDirectory(string path)
     {
         try
         {
